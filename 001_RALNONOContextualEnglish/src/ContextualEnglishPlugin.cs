@@ -195,7 +195,7 @@ public sealed class ContextualEnglishPlugin : BaseUnityPlugin
         XUnityBridge.Shutdown();
         SpriteReplacementManager.Shutdown();
         UiPolishEngine.SetEnabled(false);
-        if (_harmony != null) _harmony.UnpatchSelf();
+        if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         ContextualUi.SetEnabled(false);
     }
 

@@ -73,7 +73,7 @@ namespace RALNONO.ContextualEnglish
             ObserveLabel(state, incoming);
             string id;
             var scope = ControlIdentity.Classify(button, out id);
-            if (scope == ContextualScope.None) return incoming;
+            if (scope == ContextualScope.Other) return incoming;
             var match = FindRule(scope, id, state, incoming);
             if (match == null) return incoming;
             string label = match.GetLabel();
@@ -182,7 +182,7 @@ namespace RALNONO.ContextualEnglish
             // UI Management SetText bypasses GButton.text, but it still writes the
             // button's inner TextField. Rewriting only exact owned static labels
             // keeps factory-created duplicates and generic controls in parity.
-            if (Enabled && RewriteLabels && scope != ContextualScope.None && currentRule != null && ownText)
+            if (Enabled && RewriteLabels && scope != ContextualScope.Other && currentRule != null && ownText)
             {
                 string expected = currentRule.GetLabel();
                 if (!string.IsNullOrEmpty(expected) && !expected.Equals(incomingNorm, StringComparison.Ordinal))
@@ -431,7 +431,7 @@ namespace RALNONO.ContextualEnglish
             if (!RewriteLabels) return;
             string id;
             var scope = ControlIdentity.Classify(button, out id);
-            if (scope == ContextualScope.None) return;
+            if (scope == ContextualScope.Other) return;
             var match = FindRule(scope, id, state, button.title);
             if (match == null) return;
             string label = match.GetLabel();
@@ -599,7 +599,7 @@ namespace RALNONO.ContextualEnglish
 
         private static RuleMatch FindRule(ContextualScope scope, string canonicalLabel, ButtonState state, string incoming)
         {
-            if (_rules == null || scope == ContextualScope.None) return null;
+            if (_rules == null || scope == ContextualScope.Other) return null;
             // Candidates are passed in this order: canonical id, observed Chinese, incoming text,
             // natural label. Any of them may be null.
             return _rules.FindForScope(scope, new[] { canonicalLabel, state.OriginalChinese, incoming, state.NaturalLabel });
