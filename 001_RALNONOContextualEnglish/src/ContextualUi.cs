@@ -450,6 +450,7 @@ namespace RALNONO.ContextualEnglish
                 _guard = true;
                 if (!string.IsNullOrEmpty(state.NaturalLabel)) button.title = state.NaturalLabel;
                 button.tooltips = state.OriginalTooltip;
+                state.AppliedTooltip = null;
             }
             finally { _guard = false; }
         }
@@ -460,6 +461,7 @@ namespace RALNONO.ContextualEnglish
             {
                 _guard = true;
                 obj.tooltips = state.OriginalTooltip;
+                state.AppliedTooltip = null;
             }
             finally { _guard = false; }
         }
