@@ -751,6 +751,9 @@ namespace RALNONO.OfflineTranslator
 
         private static PipeSecurity CreateCurrentUserPipeSecurity()
         {
+            // Off Windows the pipe is a Unix socket, already owner-only, and there is no Windows
+            // identity to name.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
             var security = new PipeSecurity();
             var sid = WindowsIdentity.GetCurrent().User;
             if (sid != null)
