@@ -774,7 +774,7 @@ namespace RALNONO.OfflineTranslator
                 try
                 {
                     var parent = Process.GetProcessById(parentPid);
-                    parent.WaitForExit();
+                    while (!parent.HasExited) Thread.Sleep(500);
                 }
                 catch
                 {
