@@ -46,7 +46,8 @@ namespace RALNONO.Installer
                 else if (key == "ShowOriginalChinese") prefs.ShowOriginalChinese = flag;
             }
 
-            Action<string> progress = Console.WriteLine;
+            string lastProgress = null;
+            Action<string> progress = line => Console.WriteLine(lastProgress = line);
             OperationResult result;
             if (action == "--install") result = SetupEngine.RunInstall(gamePath, online, acceptEgress, replaceExisting, true, progress, prefs);
             else if (action == "--configure") result = SetupEngine.RunConfigure(gamePath, online, acceptEgress, progress, prefs);
@@ -63,7 +64,7 @@ namespace RALNONO.Installer
                 return 0;
             }
 
-            if (!string.IsNullOrEmpty(result.Output)) Console.WriteLine(result.Output);
+            if (!string.IsNullOrEmpty(result.Output) && result.Output != lastProgress) Console.WriteLine(result.Output);
             return result.ExitCode;
         }
     }
