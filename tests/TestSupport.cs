@@ -41,11 +41,10 @@ namespace RALNONO.Tests
         }
 
         /// <summary>Runs a program to its end and returns its exit code with what it printed.</summary>
-        internal static int Run(string file, string args, out string output, string pathPrefix = null)
+        internal static int Run(string file, string args, out string output)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (pathPrefix != null) psi.EnvironmentVariables["PATH"] = pathPrefix + ":" + psi.EnvironmentVariables["PATH"];
             using (Process p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
