@@ -124,10 +124,7 @@ namespace FairyGUI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ConstructFromResource(List<GObject> objectPool, int poolIndex)
         {
-            underConstruct = false;
         }
-
-        public bool underConstruct { get; set; } = true;
 
         public override void Dispose()
         {
