@@ -229,25 +229,7 @@ namespace FairyGUI
 
     public class GLoader : GObject
     {
-        private string _url;
-
-        /// <summary>Setting a ui:// url loads that package item's texture.</summary>
-        public string url
-        {
-            get { return _url; }
-            set
-            {
-                _url = value;
-                texture = null;
-                if (string.IsNullOrEmpty(value)) return;
-                string normalized = UIPackage.NormalizeURL(value);
-                foreach (UIPackage pkg in UIPackage.GetPackages())
-                    foreach (PackageItem item in pkg.GetItems())
-                        if ("ui://" + pkg.id + item.id == normalized) texture = pkg.GetItemAsset(item) as NTexture;
-            }
-        }
-
-        public NTexture texture { get; private set; }
+        public string url { get; set; }
     }
 
     public class Window : GComponent

@@ -76,7 +76,7 @@ namespace XUnity.AutoTranslator.Plugin.Core
 
         public void TranslateAsync(string untranslatedText, Action<TranslationResult> onCompleted)
         {
-            onCompleted(new TranslationResult(false, null, "Endpoint " + Settings.ServiceEndpoint + " is not reachable."));
+            onCompleted(new TranslationResult(false, null));
         }
 
         /// <summary>
@@ -101,13 +101,12 @@ namespace XUnity.AutoTranslator.Plugin.Core.Endpoints
 {
     public sealed class TranslationResult
     {
-        internal TranslationResult(bool succeeded, string translatedText, string errorMessage)
+        internal TranslationResult(bool succeeded, string translatedText)
         {
-            Succeeded = succeeded; TranslatedText = translatedText; ErrorMessage = errorMessage;
+            Succeeded = succeeded; TranslatedText = translatedText;
         }
         public bool Succeeded { get; private set; }
         public string TranslatedText { get; private set; }
-        public string ErrorMessage { get; private set; }
     }
 }
 
