@@ -24,9 +24,9 @@ namespace RALNONO.Tests
             return game;
         }
 
-        private static int Setup(string args, out string output)
+        private static int Setup(string args, out string output, string workingDirectory = "")
         {
-            return Repo.Run(Bundle, args, out output);
+            return Repo.Run(Bundle, args, out output, workingDirectory);
         }
 
         private static string Read(string game, params string[] parts)
@@ -45,12 +45,13 @@ namespace RALNONO.Tests
         [Fact]
         public void InstallLaysOutThePackageSavesPreferencesScrubsTheCacheAndRegistersUninstall()
         {
-            string game = MakeGame(), output;
-            Assert.Equal(0, Setup("--game-path \"" + game + "\"", out output));
+            // The game folder is given relative to the working directory, as a user in its parent would.
+            string parent = Repo.TempDir(), game = MakeGame(Path.Combine(parent, "game")), output;
+            Assert.Equal(0, Setup("--game-path game", out output, parent));
             Assert.Contains("Installed: no", output);
             Assert.Contains("corrupted cache entries: 2", output);
 
-            Assert.Equal(0, Setup("--game-path \"" + game + "\" --install --RewriteSprites=false", out output));
+            Assert.Equal(0, Setup("--game-path game --install --RewriteSprites=false", out output, parent));
             Assert.Contains("Purged 2 corrupted legacy translation cache entries.", output);
             Assert.True(File.Exists(Path.Combine(game, "BepInEx", "plugins", "RALNONO-Contextual-English", "RALNONO.ContextualEnglish.dll")));
             Assert.True(File.Exists(Path.Combine(game, "BepInEx", "plugins", "RALNONO-Contextual-English", "contextual-ui.tsv")));
@@ -65,7 +66,7 @@ namespace RALNONO.Tests
                 Assert.Contains("--uninstall --game-path \"" + game + "\"", (string)key.GetValue("QuietUninstallString"));
             }
 
-            Assert.Equal(0, Setup("--game-path \"" + game + "\"", out output));
+            Assert.Equal(0, Setup("--game-path game", out output, parent));
             Assert.Contains("Installed: v2.2.0, endpoint Passthrough, loader BepInEx", output);
             Assert.Contains("RewriteSprites=False EnhanceUiLayout=True", output);
 
@@ -73,7 +74,9 @@ namespace RALNONO.Tests
             string hostExe = Repo.Path2("example", "bin", "Debug", "net48", "RALNONO.HostExample.exe");
             Assert.Equal(0, Repo.Run("mono", "\"" + hostExe + "\" \"" + game + "\"", out output));
             Assert.Contains("ready (rules=8, glossary=2, sprites=2", output);
-            Setup("--game-path \"" + game + "\" --uninstall", out output);
+            Assert.Equal(0, Setup("--game-path game --uninstall", out output, parent));
+            Assert.False(File.Exists(Path.Combine(game, "BepInEx", "plugins", "RALNONO-Contextual-English", "RALNONO.ContextualEnglish.dll")));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
         }
 
         [Fact]

@@ -41,9 +41,9 @@ namespace RALNONO.Tests
         }
 
         /// <summary>Runs a program to its end and returns its exit code with what it printed.</summary>
-        internal static int Run(string file, string args, out string output)
+        internal static int Run(string file, string args, out string output, string workingDirectory = "")
         {
-            ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process p = Process.Start(psi))
             {

@@ -17,7 +17,7 @@ namespace RALNONO.Installer
             for (int i = 0; i < args.Length; i++)
             {
                 string arg = args[i];
-                if (arg == "--game-path" && i + 1 < args.Length) gamePath = args[++i];
+                if (arg == "--game-path" && i + 1 < args.Length) gamePath = System.IO.Path.GetFullPath(args[++i]);
                 else if (arg == "--install" || arg == "--configure" || arg == "--repair" || arg == "--uninstall") action = arg;
                 else if (arg == "--online") online = true;
                 else if (arg == "--accept-text-egress") acceptEgress = true;
