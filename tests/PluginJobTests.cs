@@ -145,6 +145,19 @@ namespace RALNONO.Tests
             Assert.StartsWith("RALNONO_EN_", logo.name);
             Assert.Equal(128, logo.width);
             Assert.Equal(32, logo.height);
+
+            // The package is removed (its textures disposed) and loaded again; turning sprites
+            // off then restores the new package's own texture.
+            PluginGame.Capture(_host.PressAltH);
+            hud.Wheel.texture.Dispose();
+            UIPackage.RemoveAllPackages();
+            for (int i = 0; i < 5; i++) _host.Frame();
+            PluginGame.Capture(_host.PressAltH);
+            hud = GameScreens.BuildHud(_host.Root);
+            for (int i = 0; i < 5; i++) _host.Frame();
+            PluginGame.Capture(_host.PressAltH);
+            Assert.Equal("InGame@wheel", hud.Wheel.texture.nativeTexture.name);
+            Assert.False(hud.Wheel.texture.disposed);
         }
 
         [Fact]
@@ -202,6 +215,7 @@ namespace RALNONO.Tests
             Assert.Contains("enabled; tracked controls: ", log);
             Assert.Equal("Found Sect", title.Start.Text());
             Assert.Contains("Start a new game", title.Start.tooltips);
+            Assert.StartsWith("Abundant Qi", hud.QiMeter.tooltips);
             Assert.Equal(9f, hud.Story.GetTextField().x);
             Assert.Equal("RALNONO_EN_0xrxw6g7_wheel01", hud.Wheel.texture.nativeTexture.name);
         }

@@ -73,6 +73,12 @@ namespace RALNONO.Tests
             Assert.Equal(ContextualScope.ActiveModRow, ControlIdentity.Classify(mods.ExampleMod, out id));
             ((GList)mods.Window.GetChild("modlist")).id = "n3_other";
             Assert.Equal(ContextualScope.Other, ControlIdentity.Classify(mods.ExampleMod, out id));
+
+            // A HUD menu button whose name is not in the table is Other with an empty label.
+            GameScreens.Hud hud = GameScreens.BuildHud(root);
+            hud.Story.name = "Unlisted";
+            Assert.Equal(ContextualScope.Other, ControlIdentity.Classify(hud.Story, out id));
+            Assert.Equal("", id);
         }
 
         [Fact]

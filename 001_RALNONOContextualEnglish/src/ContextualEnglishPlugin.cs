@@ -38,7 +38,7 @@ namespace RALNONO.ContextualEnglish { [HarmonyPatch(typeof(GComponent), "Constru
 /// <summary>
 /// Runs before Dispose tears the object down, so tracking can drop it while it is still intact.
 /// </summary>
-[HarmonyPatch(typeof(GObject), "Dispose")] internal static class DisposePatch { [HarmonyPrefix] static void Prefix(GObject __instance) { ContextualUi.Forget(__instance); } }
+[HarmonyPatch(typeof(GObject), "Dispose")] internal static class DisposePatch { [HarmonyPrefix] static void Prefix(GObject __instance) { ContextualUi.Forget(__instance); UiPolishEngine.Forget(__instance); } }
 
 /// <summary>
 /// Glossary notes loaded from a tab-separated file of the form "alias||alias&lt;TAB&gt;note". A

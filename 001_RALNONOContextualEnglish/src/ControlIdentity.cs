@@ -191,12 +191,13 @@ namespace RALNONO.ContextualEnglish
             }
 
             // This check is last, so a button in a recognised list whose name is not in the table
-            // ends as Other.
+            // ends as Other, with the label reset from the failed lookup's null.
             if (TryListHudButton(button, out canonicalLabel))
             {
                 return ContextualScope.InGameHud;
             }
 
+            canonicalLabel = string.Empty;
             return ContextualScope.Other;
         }
 

@@ -307,10 +307,10 @@ namespace RALNONO.ContextualEnglish
         }
 
         /// <summary>
-        /// Returns true only when the replacement is now on the item. The original is captured once
-        /// per key and never when the item already holds the custom texture, so a restore cannot
-        /// bring back the replacement. A disposed custom texture, or one whose native texture is
-        /// gone, is rebuilt.
+        /// Returns true only when the replacement is now on the item. The original is captured
+        /// whenever the item does not hold the custom texture, so a reloaded package's own texture
+        /// replaces the old one, and a restore cannot bring back the replacement. A disposed custom
+        /// texture, or one whose native texture is gone, is rebuilt.
         /// </summary>
         private static bool ApplyItemState(SpriteReplacementEntry entry, PackageItem item)
         {
@@ -324,12 +324,9 @@ namespace RALNONO.ContextualEnglish
             string key = entry.FairyGuiKey;
             NTexture current;
             _customNTextures.TryGetValue(key, out current);
-            if (!_originalNTextures.ContainsKey(key))
+            if (!object.ReferenceEquals(item.texture, current))
             {
-                if (!object.ReferenceEquals(item.texture, current))
-                {
-                    _originalNTextures[key] = item.texture;
-                }
+                _originalNTextures[key] = item.texture;
             }
 
             if (_enabled)

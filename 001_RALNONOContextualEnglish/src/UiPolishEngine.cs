@@ -1112,6 +1112,25 @@ namespace RALNONO.ContextualEnglish
             }
         }
 
+        /// <summary>
+        /// Called when a control is disposed, so its saved style leaves the tables then and not
+        /// only on disable.
+        /// </summary>
+        internal static void Forget(GObject target)
+        {
+            GTextField tf = target as GTextField;
+            if (tf != null)
+            {
+                SavedStyles.Remove(tf);
+            }
+
+            GLoader loader = target as GLoader;
+            if (loader != null)
+            {
+                SavedLoaders.Remove(loader);
+            }
+        }
+
         private static void CaptureStyle(GTextField tf)
         {
             // The first capture wins, so capture must happen before any property is changed or the
