@@ -94,6 +94,15 @@ namespace RALNONO.Tests
             Setup("--game-path \"" + game + "\"", out output);
             Assert.Contains("endpoint GoogleTranslateV2", output);
             Assert.Contains("RewriteSprites=False EnhanceUiLayout=True SuppressExampleModAutoPopup=True ShowOriginalChinese=True", output);
+
+            // A script that fills its stderr pipe while its stdout is still open runs to its end.
+            string bin = Repo.TempDir(), path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(bin, "powershell.exe"), "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' w >&2\necho configured\n");
+            Repo.Run("/bin/chmod", "+x \"" + Path.Combine(bin, "powershell.exe") + "\"", out output);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try { Assert.Equal(0, Setup("--game-path \"" + game + "\" --configure", out output)); }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+            Assert.Contains("configured\n\n" + new string('w', 200000), output);
             Setup("--game-path \"" + game + "\" --uninstall", out output);
         }
 

@@ -40,7 +40,7 @@ namespace RALNONO.Tests
             }
         }
 
-        /// <summary>Runs a program to its end and returns its exit code with what it printed.</summary>
+        /// <summary>Runs a program to its end (killed after two minutes) and returns its exit code with what it printed.</summary>
         internal static int Run(string file, string args, out string output, string workingDirectory = "")
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workingDirectory };
@@ -48,7 +48,9 @@ namespace RALNONO.Tests
             using (Process p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
-                output = p.StandardOutput.ReadToEnd() + err.Result;
+                var outText = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(120000)) p.Kill();
+                output = outText.Result + err.Result;
                 p.WaitForExit();
                 return p.ExitCode;
             }

@@ -629,28 +629,38 @@ namespace RALNONO.Installer
             string stagingFullPath = Path.GetFullPath(stagingRoot).TrimEnd('\\', '/');
             string stagingPrefix = stagingFullPath + Path.DirectorySeparatorChar;
 
-            using (Stream zipStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("RALNONO.Package.zip"))
-            using (ZipArchive zip = new ZipArchive(zipStream, ZipArchiveMode.Read))
+            try
             {
-                foreach (ZipArchiveEntry entry in zip.Entries)
+                using (Stream zipStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("RALNONO.Package.zip"))
+                using (ZipArchive zip = new ZipArchive(zipStream, ZipArchiveMode.Read))
                 {
-                    // Entries with an empty Name are directory entries. Their folders are created
-                    // from the parent path of the files inside them.
-                    if (string.IsNullOrEmpty(entry.Name)) continue;
-                    // Resolves each entry to a full path and rejects any that lands outside the
-                    // staging folder. An entry such as ..\x.ps1 resolves to a sibling of the
-                    // folder and stops the whole extraction. The prefix ends in a separator, so a
-                    // folder whose name merely starts with the staging name does not pass.
-                    string destPath = Path.GetFullPath(Path.Combine(stagingRoot, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
-                    if (!destPath.StartsWith(stagingPrefix, StringComparison.OrdinalIgnoreCase))
+                    foreach (ZipArchiveEntry entry in zip.Entries)
                     {
-                        throw new InvalidOperationException("Unsafe archive entry rejected: " + entry.FullName);
-                    }
+                        // Entries with an empty Name are directory entries. Their folders are created
+                        // from the parent path of the files inside them.
+                        if (string.IsNullOrEmpty(entry.Name)) continue;
+                        // Resolves each entry to a full path and rejects any that lands outside the
+                        // staging folder. An entry such as ..\x.ps1 resolves to a sibling of the
+                        // folder and stops the whole extraction. The prefix ends in a separator, so a
+                        // folder whose name merely starts with the staging name does not pass.
+                        string destPath = Path.GetFullPath(Path.Combine(stagingRoot, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
+                        if (!destPath.StartsWith(stagingPrefix, StringComparison.OrdinalIgnoreCase))
+                        {
+                            throw new InvalidOperationException("Unsafe archive entry rejected: " + entry.FullName);
+                        }
 
-                    string parent = Path.GetDirectoryName(destPath);
-                    if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
-                    entry.ExtractToFile(destPath, true);
+                        string parent = Path.GetDirectoryName(destPath);
+                        if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
+                        entry.ExtractToFile(destPath, true);
+                    }
                 }
+            }
+            catch
+            {
+                // The caller never gets the path of a failed extraction, so its partly written
+                // folder is removed here.
+                SafeDeleteTempDirectory(stagingRoot);
+                throw;
             }
 
             return stagingRoot;
@@ -689,8 +699,11 @@ namespace RALNONO.Installer
 
             using (Process p = Process.Start(psi))
             {
+                // Stderr is drained alongside stdout, so a script that fills the stderr pipe
+                // cannot block while this process waits on stdout.
+                System.Threading.Tasks.Task<string> errorTask = p.StandardError.ReadToEndAsync();
                 string output = p.StandardOutput.ReadToEnd();
-                string error = p.StandardError.ReadToEnd();
+                string error = errorTask.Result;
                 p.WaitForExit();
                 // Stderr is appended on its own line only when it has visible text. The script's
                 // exit code alone decides Succeeded.
