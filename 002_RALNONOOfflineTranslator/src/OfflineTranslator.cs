@@ -229,8 +229,9 @@ namespace RALNONO.OfflineTranslator
                 var replacement = activeLocks[i].Value;
                 // A sentinel glued to a following letter, digit or '[' is replaced with a trailing
                 // space, so the restored value does not fuse with the next word. The plain replace
-                // below then handles every other position.
-                output = Regex.Replace(output, sentinel + "(?=[0-9A-Za-z\\[])", replacement + " ");
+                // below then handles every other position. A '$' in the value is doubled, so the
+                // regex inserts it literally.
+                output = Regex.Replace(output, sentinel + "(?=[0-9A-Za-z\\[])", replacement.Replace("$", "$$") + " ");
                 output = output.Replace(sentinel, replacement);
             }
 
