@@ -151,10 +151,8 @@ namespace RALNONO.Tests
             PluginGame.Capture(_host.PressAltH);
             hud.Wheel.texture.Dispose();
             UIPackage.RemoveAllPackages();
-            for (int i = 0; i < 5; i++) _host.Frame();
             PluginGame.Capture(_host.PressAltH);
             hud = GameScreens.BuildHud(_host.Root);
-            for (int i = 0; i < 5; i++) _host.Frame();
             PluginGame.Capture(_host.PressAltH);
             Assert.Equal("InGame@wheel", hud.Wheel.texture.nativeTexture.name);
             Assert.False(hud.Wheel.texture.disposed);
