@@ -279,8 +279,8 @@ namespace RALNONO.ContextualEnglish
             // value when the hovered FairyGUI control is not the owner.
             // The marker also protects rich-text tags and composed sections
             // from a duplicate pass by coexisting translators.
-            if (value.IndexOf('\u180E') >= 0 ||
-                value.IndexOf("[color=#F3D37A]", StringComparison.OrdinalIgnoreCase) >= 0 ||
+            if (value.IndexOf(TextUtilities.RedirectedMarker) >= 0 ||
+                value.IndexOf(TooltipComposer.HeaderColorOpen, StringComparison.OrdinalIgnoreCase) >= 0 ||
                 value.IndexOf("Lore:", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 value.IndexOf("\n\nOriginal:", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 value.IndexOf("What it does:", StringComparison.OrdinalIgnoreCase) >= 0 ||

@@ -192,7 +192,7 @@ namespace RALNONO.ContextualEnglish
             if (string.IsNullOrEmpty(text)) return text;
             if (!TextUtilities.ContainsHan(text)) return text;
             try { return LanguageHelper.MakeRedirected(text); }
-            catch { return text + "\u180E"; }
+            catch { return text + TextUtilities.RedirectedMarker; }
         }
 
         internal static bool TryTranslateOrQueue(string chineseText, out string translated, Action<string> onAsyncCompleted)
@@ -292,7 +292,7 @@ namespace RALNONO.ContextualEnglish
             var original = context.OriginalText;
             // U+180E marks text this add-on already produced or redirected. Skipping it prevents a
             // second translation pass.
-            if (string.IsNullOrEmpty(original) || original.IndexOf('\u180E') >= 0) return;
+            if (string.IsNullOrEmpty(original) || original.IndexOf(TextUtilities.RedirectedMarker) >= 0) return;
 
             // Order of tiers: exact catalog match, then the offline answer on Passthrough only,
             // then the fast deterministic tier. The first non-empty answer wins.
