@@ -252,10 +252,10 @@ namespace RALNONO.OfflineTranslator
             {
                 // Marian can use 512 positions, but UI strings do not need that cost.
                 var clipped = new long[256];
-                // Input longer than 256 tokens keeps its first 255 and ends with token 0. A
-                // 300-token line is encoded as 255 tokens plus that 0.
+                // Input longer than 256 tokens keeps its first 255 and ends with the end marker. A
+                // 300-token line is encoded as 255 tokens plus that marker.
                 Array.Copy(tokens, clipped, 255);
-                clipped[255] = 0L;
+                clipped[255] = UnigramTokenizer.EosTokenId;
                 tokens = clipped;
                 sourceLength = 256;
             }
@@ -299,9 +299,9 @@ namespace RALNONO.OfflineTranslator
             // tokens give 24 steps, 10 give 30, and 50 or more give 128.
             int maxSteps = Math.Min(128, Math.Max(24, sourceLength * 3));
             var result = new List<int>(maxSteps);
-            // Decoding always starts by feeding token 65000. That token and token 1 are never
-            // chosen as output.
-            long nextToken = 65000L;
+            // Decoding always starts by feeding the pad token. That token and the unknown token are
+            // never chosen as output.
+            long nextToken = UnigramTokenizer.PadTokenId;
 
             for (int step = 0; step < maxSteps; step++)
             {
@@ -339,7 +339,7 @@ namespace RALNONO.OfflineTranslator
 
                     for (int token = 0; token < vocabSize; token++)
                     {
-                        if (token == 1 || token == 65000)
+                        if (token == UnigramTokenizer.UnkTokenId || token == UnigramTokenizer.PadTokenId)
                             continue;
 
                         var value = logits[0, 0, token];
@@ -353,8 +353,8 @@ namespace RALNONO.OfflineTranslator
                         }
                     }
 
-                    // Choosing token 0 ends decoding, and it is never added to the result.
-                    if (best == 0)
+                    // Choosing the end marker ends decoding, and it is never added to the result.
+                    if (best == UnigramTokenizer.EosTokenId)
                         break;
 
                     result.Add(best);
@@ -393,7 +393,7 @@ namespace RALNONO.OfflineTranslator
             return _tokenizer.Decode(result);
         }
 
-        private static string CleanOutput(string text, string originalTrimmed)
+        private static string CleanOutput(string text, string original)
         {
             if (string.IsNullOrEmpty(text))
                 return text;
@@ -435,7 +435,6 @@ namespace RALNONO.OfflineTranslator
 
             // Do not add sentence-ending periods to compact UI labels. A translated label should
             // not become writing when the original was short and had no punctuation.
-            var original = originalTrimmed;
             bool sourceHasSentenceEnd = original.EndsWith("。", StringComparison.Ordinal)
                 || original.EndsWith(".", StringComparison.Ordinal)
                 || original.EndsWith("！", StringComparison.Ordinal)
