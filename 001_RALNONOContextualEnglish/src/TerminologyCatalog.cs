@@ -181,24 +181,24 @@ namespace RALNONO.ContextualEnglish
                 bool dlgAllMapped = true;
                 for (int d = 0; d < dlgLines.Length; d++)
                 {
-                    string dur = dlgLines[d].TrimEnd('\r');
-                    string dt = dur.Trim();
-                    if (TextUtilities.ContainsHan(dt))
+                    string lineText = dlgLines[d].TrimEnd('\r');
+                    string trimmedLine = lineText.Trim();
+                    if (TextUtilities.ContainsHan(trimmedLine))
                     {
                         dlgAnyChinese = true;
-                        string dTransl;
-                        if (_exactTranslations.TryGetValue(dt, out dTransl))
+                        string lineTranslated;
+                        if (_exactTranslations.TryGetValue(trimmedLine, out lineTranslated))
                         {
-                            dur = dTransl;
+                            lineText = lineTranslated;
                         }
                         else
                         {
-                            string dOt, dInner, dCt;
-                            string dInnerEn;
-                            if (TryUnwrapOuterMarkup(dt, out dOt, out dInner, out dCt)
-                                && _exactTranslations.TryGetValue(dInner.Trim(), out dInnerEn))
+                            string lineOpenTag, lineInner, lineCloseTag;
+                            string lineInnerEn;
+                            if (TryUnwrapOuterMarkup(trimmedLine, out lineOpenTag, out lineInner, out lineCloseTag)
+                                && _exactTranslations.TryGetValue(lineInner.Trim(), out lineInnerEn))
                             {
-                                dur = dOt + dInnerEn + dCt;
+                                lineText = lineOpenTag + lineInnerEn + lineCloseTag;
                             }
                             else
                             {
@@ -212,7 +212,7 @@ namespace RALNONO.ContextualEnglish
                     {
                         dlgOut.Append('\n');
                     }
-                    dlgOut.Append(dur);
+                    dlgOut.Append(lineText);
                 }
 
                 // Multi-line text with no Han at all is not reported as translated.
@@ -264,16 +264,16 @@ namespace RALNONO.ContextualEnglish
 
             // Capitalize only when the first visible character is Han, so text that starts with
             // English or digits keeps its case.
-            bool capA = IsHan(FirstNonTagChar(trimmed));
+            bool capitalize = IsHan(FirstNonTagChar(trimmed));
             string singleAdapted;
             if (TryTranslateTemplate(trimmed, 0, out singleAdapted) && !TextUtilities.ContainsHan(singleAdapted))
             {
-                translated = PolishSentenceSpacing(singleAdapted, capA);
+                translated = PolishSentenceSpacing(singleAdapted, capitalize);
                 return true;
             }
 
             // Clause-delimited text is not handed to the compound splitter here.
-            int hanA = 0;
+            int hanCount = 0;
             // The count also limits the compound fallback to 1 to 5 Han characters.
             for (int h = 0; h < trimmed.Length; h++)
             {
@@ -285,14 +285,14 @@ namespace RALNONO.ContextualEnglish
 
                 if (IsHan(ch))
                 {
-                    hanA++;
+                    hanCount++;
                 }
             }
 
             string compound;
-            if (hanA > 0 && hanA <= 5 && TryTranslateCompound(trimmed, out compound) && !TextUtilities.ContainsHan(compound))
+            if (hanCount > 0 && hanCount <= 5 && TryTranslateCompound(trimmed, out compound) && !TextUtilities.ContainsHan(compound))
             {
-                translated = PolishSentenceSpacing(compound, capA);
+                translated = PolishSentenceSpacing(compound, capitalize);
                 return true;
             }
 
@@ -397,17 +397,17 @@ namespace RALNONO.ContextualEnglish
                 return false;
             }
 
-            string otInner;
-            string innerInner;
-            string ctInner;
+            string openTag;
+            string innerSource;
+            string closeTag;
             // A wrapper around the whole line is translated from its inner text at the same depth,
             // and the tags are put back unchanged.
-            if (TryUnwrapOuterMarkup(line, out otInner, out innerInner, out ctInner))
+            if (TryUnwrapOuterMarkup(line, out openTag, out innerSource, out closeTag))
             {
-                string inInner;
-                if (TryTranslateSingleLine(innerInner.Trim(), depth, out inInner))
+                string innerTranslated;
+                if (TryTranslateSingleLine(innerSource.Trim(), depth, out innerTranslated))
                 {
-                    translated = otInner + inInner + ctInner;
+                    translated = openTag + innerTranslated + closeTag;
                     return true;
                 }
             }
@@ -433,15 +433,15 @@ namespace RALNONO.ContextualEnglish
             // A trailing sentence mark usually hides why the template did not fire; retry
             // once without it before clause splitting can turn ": 「...」。" into
             // half-translated fragments.
-            char trailingA = line[line.Length - 1];
-            if (line.Length > 2 && (trailingA == '\u3002' || trailingA == '\uFF01' || trailingA == '\uFF1F'))
+            char trailingMark = line[line.Length - 1];
+            if (line.Length > 2 && (trailingMark == '\u3002' || trailingMark == '\uFF01' || trailingMark == '\uFF1F'))
             {
                 string core = line.Substring(0, line.Length - 1).TrimEnd();
                 if (TryTranslateTemplate(core, depth, out adapted))
                 {
                     // The mark is put back in ASCII form after the template output.
-                    char keptA = NormalizeFullWidthPunctuation(trailingA);
-                    translated = PolishSentenceSpacing(adapted + keptA, capitalize);
+                    char asciiMark = NormalizeFullWidthPunctuation(trailingMark);
+                    translated = PolishSentenceSpacing(adapted + asciiMark, capitalize);
                     return true;
                 }
             }
@@ -1251,15 +1251,15 @@ namespace RALNONO.ContextualEnglish
                 prev[j] = -1;
             }
 
-            for (int start_t = 0; start_t < len; start_t++)
+            for (int spanOffset = 0; spanOffset < len; spanOffset++)
             {
                 // Positions no path reaches are skipped. Position 0 starts at score 0.
-                if (bestCost[start_t] < 0)
+                if (bestCost[spanOffset] < 0)
                 {
                     continue;
                 }
 
-                int globalPos = start + start_t;
+                int globalPos = start + spanOffset;
                 char c = source[globalPos];
 
                 // Compound words at any offset in the Han run
@@ -1269,20 +1269,20 @@ namespace RALNONO.ContextualEnglish
                     // Walks the trie along the text from this offset; every node with a
                     // translation ends a candidate compound. Keys shorter than two characters
                     // never enter the trie.
-                    for (int matchLen = start_t; matchLen < len && node.Children != null && node.Children.TryGetValue(source[start + matchLen], out node); matchLen++)
+                    for (int matchLen = spanOffset; matchLen < len && node.Children != null && node.Children.TryGetValue(source[start + matchLen], out node); matchLen++)
                     {
-                        int spanLen = matchLen - start_t + 1;
+                        int spanLen = matchLen - spanOffset + 1;
                         if (spanLen >= 2 && node.Translation != null)
                         {
                             // The score grows with the square of the length, so one long compound
                             // beats several short ones over the same characters. A 4-character
                             // entry scores 4*4*20 = 320, while two 2-character entries score 80 +
                             // 80 = 160.
-                            int cost = bestCost[start_t] + (spanLen * spanLen * 20);
+                            int cost = bestCost[spanOffset] + (spanLen * spanLen * 20);
                             if (cost > bestCost[matchLen + 1])
                             {
                                 bestCost[matchLen + 1] = cost;
-                                prev[matchLen + 1] = start_t;
+                                prev[matchLen + 1] = spanOffset;
                                 edgeWord[matchLen + 1] = node.Translation;
                             }
                         }
@@ -1293,21 +1293,21 @@ namespace RALNONO.ContextualEnglish
                 // honorifics are strongly title-like.
                 int surLen;
                 string consumed;
-                if (TryMatchSurnameHonorificAt(source, globalPos, out surLen, out consumed) && start_t + surLen <= len)
+                if (TryMatchSurnameHonorificAt(source, globalPos, out surLen, out consumed) && spanOffset + surLen <= len)
                 {
                     // The factor is 22 here against 20 for compounds. A 3-character surname plus
                     // title scores 9*22 = 198 and so wins over a 3-character compound at 180.
-                    int cost = bestCost[start_t] + (surLen * surLen * 22);
-                    if (cost > bestCost[start_t + surLen])
+                    int cost = bestCost[spanOffset] + (surLen * surLen * 22);
+                    if (cost > bestCost[spanOffset + surLen])
                     {
-                        bestCost[start_t + surLen] = cost;
-                        prev[start_t + surLen] = start_t;
-                        edgeWord[start_t + surLen] = consumed;
+                        bestCost[spanOffset + surLen] = cost;
+                        prev[spanOffset + surLen] = spanOffset;
+                        edgeWord[spanOffset + surLen] = consumed;
                     }
                 }
 
                 // Bare numerals paired with unit classifiers
-                if (start_t == 0 && precededByAsciiDigit && IsClassifier(c))
+                if (spanOffset == 0 && precededByAsciiDigit && IsClassifier(c))
                 {
                     // This applies only at the start of the span, and only when the English built
                     // so far ends in an ASCII digit (trailing spaces allowed). The classifier is
@@ -1322,19 +1322,19 @@ namespace RALNONO.ContextualEnglish
                 }
 
                 int numeralValue = ChineseSmallNumeral(c);
-                if (numeralValue > 0 && start_t + 1 < len && IsClassifier(source[globalPos + 1]))
+                if (numeralValue > 0 && spanOffset + 1 < len && IsClassifier(source[globalPos + 1]))
                 {
                     // A numeral directly followed by a classifier becomes its number, and "一个"
                     // becomes "a". 三 before 把 gives "3"; 百 before 颗 gives "100". Only the one
                     // numeral next to the classifier is consumed; a numeral further left needs
                     // another path.
                     string word = (numeralValue == 1 && source[globalPos + 1] == '个') ? "a" : numeralValue.ToString();
-                    int cost = bestCost[start_t] + 30;
-                    if (cost > bestCost[start_t + 2])
+                    int cost = bestCost[spanOffset] + 30;
+                    if (cost > bestCost[spanOffset + 2])
                     {
-                        bestCost[start_t + 2] = cost;
-                        prev[start_t + 2] = start_t;
-                        edgeWord[start_t + 2] = word;
+                        bestCost[spanOffset + 2] = cost;
+                        prev[spanOffset + 2] = spanOffset;
+                        edgeWord[spanOffset + 2] = word;
                     }
                 }
 
@@ -1344,12 +1344,12 @@ namespace RALNONO.ContextualEnglish
                     string gramWord = string.Equals(gram, ElideToken, StringComparison.Ordinal) ? string.Empty : gram;
                     // An elided grammar character scores 1 and a worded one scores 2. Both rank
                     // far below any compound, which starts at 80.
-                    int cost = bestCost[start_t] + (gramWord.Length == 0 ? 1 : 2);
-                    if (cost > bestCost[start_t + 1])
+                    int cost = bestCost[spanOffset] + (gramWord.Length == 0 ? 1 : 2);
+                    if (cost > bestCost[spanOffset + 1])
                     {
-                        bestCost[start_t + 1] = cost;
-                        prev[start_t + 1] = start_t;
-                        edgeWord[start_t + 1] = gramWord;
+                        bestCost[spanOffset + 1] = cost;
+                        prev[spanOffset + 1] = spanOffset;
+                        edgeWord[spanOffset + 1] = gramWord;
                     }
                 }
             }
@@ -1471,19 +1471,19 @@ namespace RALNONO.ContextualEnglish
         private void AddCompound(string hanKey, string target)
         {
             TrieNode node = _compoundRoot;
-            for (int c = 0; c < hanKey.Length; c++)
+            for (int i = 0; i < hanKey.Length; i++)
             {
-                char ach = hanKey[c];
+                char keyChar = hanKey[i];
                 if (node.Children == null)
                 {
                     node.Children = new Dictionary<char, TrieNode>();
                 }
 
                 TrieNode next;
-                if (!node.Children.TryGetValue(ach, out next))
+                if (!node.Children.TryGetValue(keyChar, out next))
                 {
                     next = new TrieNode();
-                    node.Children[ach] = next;
+                    node.Children[keyChar] = next;
                 }
 
                 node = next;
