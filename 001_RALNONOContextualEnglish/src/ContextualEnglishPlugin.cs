@@ -143,10 +143,10 @@ public sealed class ContextualEnglishPlugin : BaseUnityPlugin
         ConfigEntry<bool> showOriginalChinese = Config.Bind("Contextual UI", "ShowOriginalChinese", false, "Include captured original Chinese source text inside curated contextual tooltips. Disabled by default to reduce visual clutter.");
         string pluginDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         XUnityBridge.ScrubPoisonedIdentityCache(pluginDirectory);
-        string csvPath = Path.Combine(pluginDirectory, "contextual-ui.tsv");
+        string rulesPath = Path.Combine(pluginDirectory, "contextual-ui.tsv");
         string glossaryPath = Path.Combine(pluginDirectory, "cultivation-glossary.tsv");
         string terminologyPath = Path.Combine(pluginDirectory, "ralnono-terminology.tsv");
-        RuleCatalog catalog = RuleCatalog.Load(csvPath);
+        RuleCatalog catalog = RuleCatalog.Load(rulesPath);
         GlossaryCatalog glossary = GlossaryCatalog.Load(glossaryPath);
         TerminologyCatalog terminology = TerminologyCatalog.Load(terminologyPath);
         // These three flags are read only at startup. Alt+H does not change them.

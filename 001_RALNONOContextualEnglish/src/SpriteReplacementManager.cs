@@ -524,10 +524,10 @@ namespace RALNONO.ContextualEnglish
                 return string.Empty;
             }
 
-            string js = Path.GetFullPath(Path.Combine(pluginDirectory, "..\\..\\RALNONO-Dynamic-English\\Textures\\sprite-replacements.tsv"));
-            if (File.Exists(js))
+            string sharedPath = Path.GetFullPath(Path.Combine(pluginDirectory, "..\\..\\RALNONO-Dynamic-English\\Textures\\sprite-replacements.tsv"));
+            if (File.Exists(sharedPath))
             {
-                return js;
+                return sharedPath;
             }
 
             string local = Path.Combine(pluginDirectory, "Textures\\sprite-replacements.tsv");
@@ -536,7 +536,7 @@ namespace RALNONO.ContextualEnglish
                 return local;
             }
 
-            return js;
+            return sharedPath;
         }
     }
 }

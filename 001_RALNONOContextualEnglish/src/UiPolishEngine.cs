@@ -526,10 +526,10 @@ namespace RALNONO.ContextualEnglish
 
             // Polished here because the early return above skips the generic progress-bar branch
             // for head buttons.
-            GProgressBar cultivationButton = headBtn.GetChild(DiscipleCultivationBarName) as GProgressBar;
-            if (cultivationButton != null)
+            GProgressBar cultivationBar = headBtn.GetChild(DiscipleCultivationBarName) as GProgressBar;
+            if (cultivationBar != null)
             {
-                PolishCompactProgressBar(cultivationButton);
+                PolishCompactProgressBar(cultivationBar);
             }
         }
 

@@ -613,10 +613,10 @@ namespace RALNONO.OfflineTranslator
             {
                 // Without --model-dir, OfflineModel is looked up next to the executable, then one
                 // directory above it.
-                var argAssemblyDir = Path.GetDirectoryName(typeof(Program).Assembly.Location);
-                var sibling = Path.Combine(argAssemblyDir, "OfflineModel");
+                var assemblyDirectory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+                var sibling = Path.Combine(assemblyDirectory, "OfflineModel");
                 if (!Directory.Exists(sibling))
-                    sibling = Path.GetFullPath(Path.Combine(argAssemblyDir, "..\\OfflineModel"));
+                    sibling = Path.GetFullPath(Path.Combine(assemblyDirectory, "..\\OfflineModel"));
                 modelDir = sibling;
             }
 

@@ -720,10 +720,10 @@ namespace RALNONO.Installer
             try
             {
                 string exeFile = Process.GetCurrentProcess().MainModule.FileName;
-                string dest1 = Path.Combine(gamePath, @"BepInEx\RALNONO-Dynamic-English");
-                Directory.CreateDirectory(dest1);
+                string stagedDir = Path.Combine(gamePath, @"BepInEx\RALNONO-Dynamic-English");
+                Directory.CreateDirectory(stagedDir);
 
-                string targetExe = Path.Combine(dest1, "RALNONO-Dynamic-English-Setup.exe");
+                string targetExe = Path.Combine(stagedDir, "RALNONO-Dynamic-English-Setup.exe");
                 // Copying a file onto itself would fail when this program is already running from
                 // the staged location, for example when it was started from the uninstall entry.
                 if (!string.Equals(Path.GetFullPath(exeFile), Path.GetFullPath(targetExe), StringComparison.OrdinalIgnoreCase))
@@ -740,12 +740,12 @@ namespace RALNONO.Installer
                     for (int i = 0; i < scriptFiles.Length; i++)
                     {
                         string src = Path.Combine(packageDir, scriptFiles[i]);
-                        if (File.Exists(src)) File.Copy(src, Path.Combine(dest1, scriptFiles[i]), true);
+                        if (File.Exists(src)) File.Copy(src, Path.Combine(stagedDir, scriptFiles[i]), true);
                     }
                     string tmplSrc = Path.Combine(packageDir, @"config\AutoTranslatorConfig.ini.template");
                     if (File.Exists(tmplSrc))
                     {
-                        string cfgDir = Path.Combine(dest1, "config");
+                        string cfgDir = Path.Combine(stagedDir, "config");
                         Directory.CreateDirectory(cfgDir);
                         File.Copy(tmplSrc, Path.Combine(cfgDir, "AutoTranslatorConfig.ini.template"), true);
                     }
@@ -803,8 +803,8 @@ namespace RALNONO.Installer
             try
             {
                 string exeFile = Process.GetCurrentProcess().MainModule.FileName;
-                string dest1 = Path.Combine(gamePath, @"BepInEx\RALNONO-Dynamic-English");
-                string targetExe = Path.Combine(dest1, "RALNONO-Dynamic-English-Setup.exe");
+                string stagedDir = Path.Combine(gamePath, @"BepInEx\RALNONO-Dynamic-English");
+                string targetExe = Path.Combine(stagedDir, "RALNONO-Dynamic-English-Setup.exe");
                 // The running executable cannot delete itself, so the copy is kept when this
                 // process was started from it.
                 if (File.Exists(targetExe) && !string.Equals(Path.GetFullPath(exeFile), Path.GetFullPath(targetExe), StringComparison.OrdinalIgnoreCase))
@@ -815,11 +815,11 @@ namespace RALNONO.Installer
                 string[] scriptFiles = new[] { "Uninstall.ps1", "Configure.ps1", "payload-manifest.json", @"config\AutoTranslatorConfig.ini.template" };
                 for (int i = 0; i < scriptFiles.Length; i++)
                 {
-                    string target = Path.Combine(dest1, scriptFiles[i]);
+                    string target = Path.Combine(stagedDir, scriptFiles[i]);
                     if (File.Exists(target)) File.Delete(target);
                 }
 
-                string cfgDir = Path.Combine(dest1, "config");
+                string cfgDir = Path.Combine(stagedDir, "config");
                 // The config folder is removed only once empty, and the RALNONO-Dynamic-English folder
                 // itself is left in place.
                 if (Directory.Exists(cfgDir) && Directory.GetFiles(cfgDir).Length == 0) Directory.Delete(cfgDir);
