@@ -1712,7 +1712,7 @@ namespace RALNONO.ContextualEnglish
         {
             // Packs two UTF-16 code units into one key, the first in the high 16 bits, so every
             // pair gives a distinct int.
-            return ((int)a << 16) | (int)b;
+            return (a << 16) | b;
         }
 
         private static string FormatEnglishTemplate(string fmt, string[] slots)

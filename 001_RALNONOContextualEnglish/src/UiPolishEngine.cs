@@ -330,8 +330,7 @@ namespace RALNONO.ContextualEnglish
 
             try
             {
-                object tipObj = GRootDefaultTooltipField.GetValue(GRoot.inst);
-                GComponent tip = tipObj as GComponent;
+                GComponent tip = GRootDefaultTooltipField.GetValue(GRoot.inst) as GComponent;
                 if (tip == null)
                 {
                     return;
@@ -542,8 +541,7 @@ namespace RALNONO.ContextualEnglish
 
             try
             {
-                object titleObj = ProgressTitleField.GetValue(bar);
-                GTextField tf = titleObj as GTextField;
+                GTextField tf = ProgressTitleField.GetValue(bar) as GTextField;
                 if (tf == null)
                 {
                     return;

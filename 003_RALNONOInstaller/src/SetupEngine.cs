@@ -105,8 +105,7 @@ namespace RALNONO.Installer
                 {
                     if (key != null)
                     {
-                        object val = key.GetValue("SteamPath");
-                        string steamPath = val as string;
+                        string steamPath = key.GetValue("SteamPath") as string;
                         if (!string.IsNullOrWhiteSpace(steamPath))
                         {
                             // Steam stores this path with forward slashes. Normalising it keeps
