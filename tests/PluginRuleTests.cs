@@ -151,7 +151,7 @@ namespace RALNONO.Tests
         public void SpriteCatalogRefusesUnsafeNamesWrongSizesMissingFilesAndUnknownKinds()
         {
             string dir = Repo.TempDir();
-            File.Copy(Repo.Path2("001_RALNONOContextualEnglish", "data", "Textures", "title-logo.png"), Path.Combine(dir, "logo.png"));
+            File.Copy(Repo.PathOf("001_RALNONOContextualEnglish", "data", "Textures", "title-logo.png"), Path.Combine(dir, "logo.png"));
             Func<string, SpriteReplacementCatalog> load = row => SpriteReplacementCatalog.ParseLines(new[] { "# header", row }, dir, true);
 
             SpriteReplacementCatalog catalog = load("resource\t\t\t\\UI\\Title.PNG \tlogo.png\t128\t32\tLogo");

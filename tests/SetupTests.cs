@@ -10,7 +10,7 @@ namespace RALNONO.Tests
     /// <summary>The setup program as it runs (its native bundle) against game folders made here, and its engine's rules.</summary>
     public sealed class SetupTests
     {
-        private static readonly string Bundle = Repo.Path2("003_RALNONOInstaller", "bin", "Debug", "net48", "bundle", "RALNONO-Dynamic-English-Setup.exe");
+        private static readonly string Bundle = Repo.PathOf("003_RALNONOInstaller", "bin", "Debug", "net48", "bundle", "RALNONO-Dynamic-English-Setup.exe");
         private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RALNONODynamicEnglish";
         private const string Cache = "设置=设置\n攻击=[tele=24]Attack[/t]\n灵石=Spirit Stone\n";
 
@@ -71,7 +71,7 @@ namespace RALNONO.Tests
             Assert.Contains("RewriteSprites=False EnhanceUiLayout=True", output);
 
             // The host example's plug-in runs against the installed folder.
-            string hostExe = Repo.Path2("example", "bin", "Debug", "net48", "RALNONO.HostExample.exe");
+            string hostExe = Repo.PathOf("example", "bin", "Debug", "net48", "RALNONO.HostExample.exe");
             Assert.Equal(0, Repo.Run("mono", "\"" + hostExe + "\" \"" + game + "\"", out output));
             Assert.Contains("ready (rules=8, glossary=2, sprites=2", output);
             Assert.Equal(0, Setup("--game-path game --uninstall", out output, parent));

@@ -21,7 +21,7 @@ namespace RALNONO.Tests
             return dir;
         }
 
-        internal static string Path2(params string[] parts) { return Path.Combine(Root, Path.Combine(parts)); }
+        internal static string PathOf(params string[] parts) { return Path.Combine(Root, Path.Combine(parts)); }
 
         internal static string TempDir()
         {
@@ -69,7 +69,7 @@ namespace RALNONO.Tests
         private static string Setup()
         {
             string game = Repo.TempDir();
-            Repo.CopyTree(Repo.Path2("001_RALNONOContextualEnglish", "bin", "game"), game);
+            Repo.CopyTree(Repo.PathOf("001_RALNONOContextualEnglish", "bin", "game"), game);
             string dll = System.IO.Path.Combine(game, "BepInEx", "plugins", "RALNONO-Contextual-English", "RALNONO.ContextualEnglish.dll");
             Assembly plugin = Assembly.LoadFrom(dll);
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) => new AssemblyName(e.Name).Name == "RALNONO.ContextualEnglish" ? plugin : null;

@@ -11,7 +11,7 @@ namespace RALNONO.Tests
     /// <summary>The offline translator as it runs, and the rules of its translator and tokenizer.</summary>
     public sealed class TranslatorTests
     {
-        private static readonly string Exe = Repo.Path2("002_RALNONOOfflineTranslator", "bin", "Debug", "net48", "RALNONO.OfflineTranslator.exe");
+        private static readonly string Exe = Repo.PathOf("002_RALNONOOfflineTranslator", "bin", "Debug", "net48", "RALNONO.OfflineTranslator.exe");
         private static readonly string ModelDir = Path.Combine(Path.GetDirectoryName(Exe), "OfflineModel");
 
         private static Process Start(string args)
